@@ -1,6 +1,5 @@
 using Holo.Virtual.Users;
 using Holo.Virtual.Rooms;
-using Holo.Core;
 using System.Collections;
 using MySql.Data.MySqlClient;
 

@@ -1,5 +1,4 @@
 using System;
-using Holo.Communication;
 using Ion.Storage;
 
 namespace Holo.Source.Virtual

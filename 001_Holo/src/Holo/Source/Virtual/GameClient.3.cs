@@ -4,7 +4,6 @@ using System.Data;
 using Holo.Source.Virtual;
 using Holo.Virtual.Rooms;
 using Holo.Virtual.Rooms.Items;
-using Holo.Virtual.Toolbox.Multithreading;
 using Ion.Storage;
 
 namespace Holo.Source.Virtual

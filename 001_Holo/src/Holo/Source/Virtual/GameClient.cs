@@ -6,20 +6,9 @@ using System.Data;
 using System.Text;
 using Holo.Managers;
 using Holo.Socketservers;
-using Holo.Virtual.Catalog;
-using Holo.Virtual.Tradings;
 using Holo.Virtual.Users;
-using Holo.Virtual.Players;
 using Holo.Virtual.Rooms;
-using Holo.Virtual.Items;
-using Holo.Virtual.Users.Badges;
-using Holo.Virtual.Users.Club;
 using Holo.Virtual.Users.Messenger;
-using Holo.Virtual.Wordfilter;
-using Holo.Virtual.Ingame.Games;
-using Holo.Virtual.Ingame.Freeze;
-using Holo.Virtual.Ingame.BattleBall;
-using Holo.Virtual.Ingame.SnowWar;
 using Ion.Storage;
 
 namespace Holo.Source.Virtual

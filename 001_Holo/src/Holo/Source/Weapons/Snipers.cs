@@ -1,9 +1,7 @@
 using System;
-using Holo.Source.Weapons.Pistol;
 using Holo.Virtual.Users;
 using Holo.Managers;
 using System.Data;
-using Holo.Core;
 using System.Collections.Generic;
 using Ion.Storage;
 

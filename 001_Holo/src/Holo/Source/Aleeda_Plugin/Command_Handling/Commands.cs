@@ -8,7 +8,6 @@ using System.Text;
 using Holo.Managers;
 using Holo.Virtual.Users;
 
-using Holo.Source.Call_Of_Duty_Plugin.Main;
 
 #endregion
 
@@ -23,7 +22,6 @@ namespace Holo.Source.Aleeda_Plugin.Command_Handling
         private StringBuilder Response;
 
         #region External Modes
-        private CallOfDutyCore Core;
         #endregion
 
         private virtualUser User;
@@ -32,8 +30,9 @@ namespace Holo.Source.Aleeda_Plugin.Command_Handling
         /// Every name listed must match a method on this class, because BoolCommand looks methods
         /// up by name.
         /// </summary>
-        public Commands()
+        public Commands(virtualUser User)
         {
+            this.User = User;
             this.Command = new List<string>();
             this.Response = new StringBuilder(0);
             string[] commands = new[] { "ha" };

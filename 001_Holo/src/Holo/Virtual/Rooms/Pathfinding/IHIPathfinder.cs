@@ -1,5 +1,4 @@
 using System;
-using Holo.Virtual.Rooms.Misc.Walls;
 using Holo.Virtual.Rooms;
 
 namespace Holo.Virtual.Rooms.Pathfinding

@@ -1,8 +1,6 @@
 using Holo.Virtual.Rooms;
-using Holo.Source.Call_Of_Duty_Plugin.Main;
 using Ion.Storage;
 using Holo.Virtual.Rooms.Items;
-using Holo.Virtual.Rooms.Misc.Walls;
 using Holo.Managers;
 
 namespace Holo.Source.Call_Of_Duty_Plugin.KillStreaks.BlackBird

@@ -1,10 +1,7 @@
 using Holo.Virtual.Rooms;
-using Holo.Source.Call_Of_Duty_Plugin.Main;
 using Holo.Managers;
 using Ion.Storage;
 using Holo.Virtual.Rooms.Items;
-using Holo.Virtual.Rooms.Misc.Walls;
-using Holo.Source.Call_Of_Duty_Plugin.KillStreaks.Care_Package.Animation;
 
 namespace Holo.Source.Call_Of_Duty_Plugin.KillStreaks.Care_Package
 {

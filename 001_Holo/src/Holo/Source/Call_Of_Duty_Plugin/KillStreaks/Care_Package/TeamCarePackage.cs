@@ -10,7 +10,6 @@ using Holo.Virtual;
 using Holo.Virtual.Rooms;
 using Holo.Virtual.Users;
 
-using Holo.Source.Call_Of_Duty_Plugin.Main;
 
 
 namespace Holo.Source.Call_Of_Duty_Plugin.KillStreaks.Care_Package

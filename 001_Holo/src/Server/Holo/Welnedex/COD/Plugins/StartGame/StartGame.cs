@@ -5,7 +5,6 @@ using Holo.Virtual.Users;
 using Holo.Managers;
 using Holo;
 using Ion.Storage;
-using Holo.Core;
 using System.Data;
 
 namespace Server.Holo.Welnedex.COD.Plugins.StartGame
