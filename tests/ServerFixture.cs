@@ -81,6 +81,15 @@ namespace Holo.Tests
         }
 
         /// <summary>
+        /// A new guest room of the owner, on model a; its id.
+        /// </summary>
+        public static int NewRoom(string owner, int state = 0, string password = "")
+        {
+            Exec("INSERT INTO rooms(name,owner,model,state,password) VALUES (@0,@1,'a',@2,@3)", NewName("room"), owner, state, password);
+            return Int("SELECT MAX(id) FROM rooms");
+        }
+
+        /// <summary>
         /// A new user row, and a connection that has had its hello.
         /// </summary>
         public static TestClient Connect(string prefix, int rank = 1, int credits = 100)
@@ -199,6 +208,38 @@ namespace Holo.Tests
                 return false;
             }
             catch (EndOfStreamException) { return true; }
+        }
+
+        /// <summary>
+        /// Into a room the plain way: room_directory, (TRYFLAT and GOTOFLAT,) heightmap, users,
+        /// objects, then the first statuses.
+        /// </summary>
+        public void Enter(int roomID, bool isPublic = false)
+        {
+            Send(2, (isPublic ? "A" : "@") + Wired(roomID));
+            if (!isPublic)
+            {
+                Receive(19);
+                Send(57);
+                Receive(41);
+                Send(59);
+            }
+            Receive(69);
+            Send(60);
+            Receive(470);
+            Send(61);
+            Send(62);
+            Send(64);
+            Receive(34);
+        }
+
+        /// <summary>
+        /// Waits until the server has handled everything sent before.
+        /// </summary>
+        public void Sync()
+        {
+            Send(315, Wired(0));
+            Receive(354);
         }
 
         public void Dispose()

@@ -329,7 +329,7 @@ namespace Holo.Source.Virtual
             {
                 dbClient.AddParamWithValue("roomid", mUser._roomID);
                 dbClient.AddParamWithValue("userid", Target.User.ID);
-                dbClient.AddParamWithValue("expire", DateTime.Now.AddMinutes(15).ToString());
+                dbClient.AddParamWithValue("expire", DateTime.Now.AddMinutes(15));
                 dbClient.ExecuteQuery("INSERT INTO room_bans(roomid,userid,ban_expire) VALUES (@roomid,@userid,@expire)");
             }
             mUser.Room.removeUser(Target.roomUID, true);

@@ -132,6 +132,7 @@ namespace Holo.Virtual.Rooms
             User.roomUser = roomUser;
             if (User._hasRights)
                 roomUser.statusManager.addStatus("flatctrl", User._isOwner ? "useradmin" : "");
+            updateVisitors(User.ID, roomID);
 
             FuseBuilder Message = new FuseBuilder(28);
             Message.Append(roomUser.detailsString);
@@ -140,7 +141,6 @@ namespace Holo.Virtual.Rooms
             foreach (virtualRoomUser Unit in Units)
                 Message.Append(Unit.statusString);
             User.Client.SendMessage(Message);
-            updateVisitors(User.ID, roomID);
         }
 
         /// <summary>
@@ -167,13 +167,13 @@ namespace Holo.Virtual.Rooms
             User._ROOMACCESS_SECONDARY_OK = false;
             User._isOwner = false;
             User._hasRights = false;
+            updateVisitors(User.ID, 0);
             if (Kicked)
                 User.Client.SendMessage(new FuseBuilder(18));
 
             FuseBuilder Message = new FuseBuilder(29);
             Message.Append(roomUID);
             SendMessage(Message);
-            updateVisitors(User.ID, 0);
 
             lock (_Users)
             {
