@@ -93,9 +93,7 @@ namespace Holo.Tests
             TestClient client = ServerFixture.Login("leaving");
             Assert.True(userManager.containsUser(client.ID));
             client.Dispose();
-            for (int i = 0; i < 50 && userManager.containsUser(client.ID); i++)
-                System.Threading.Thread.Sleep(100);
-            Assert.False(userManager.containsUser(client.ID));
+            ServerFixture.WaitUntil(() => !userManager.containsUser(client.ID));
         }
 
         [Fact]

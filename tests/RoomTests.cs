@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 using Holo.Managers;
 using Xunit;
 using static Holo.Tests.TestClient;
@@ -40,9 +39,7 @@ namespace Holo.Tests
                 Assert.Equal("2", a.Receive(29));
                 Assert.Equal(0, ServerFixture.Int("SELECT roomid FROM users WHERE id = @0", b.ID));
             }
-            for (int i = 0; i < 50 && roomManager.containsRoom(1); i++)
-                Thread.Sleep(100);
-            Assert.False(roomManager.containsRoom(1));
+            ServerFixture.WaitUntil(() => !roomManager.containsRoom(1));
             Assert.Equal(0, ServerFixture.Int("SELECT visitors_now FROM rooms WHERE id = 1"));
         }
 

@@ -56,6 +56,16 @@ namespace Holo.Tests
             return prefix + Interlocked.Increment(ref lastName);
         }
 
+        /// <summary>
+        /// Waits up to 5 s for what the server does on its own threads.
+        /// </summary>
+        public static void WaitUntil(Func<bool> condition)
+        {
+            for (int i = 0; i < 50 && !condition(); i++)
+                Thread.Sleep(100);
+            Assert.True(condition());
+        }
+
         public static void Exec(string sql, params object[] values)
         {
             Scalar(sql, values);
