@@ -1,0 +1,121 @@
+using System;
+using Xunit;
+using static Holo.Tests.TestClient;
+
+namespace Holo.Tests
+{
+    [Collection("server")]
+    public class NavigatorTests
+    {
+        [Fact]
+        public void NavigatorListsRooms()
+        {
+            using (TestClient a = ServerFixture.Login("navigator"))
+            {
+                a.Send(12);
+                a.Receive(12);
+                int own = ServerFixture.NewRoom(a.Name);
+                string ownName = (string)ServerFixture.Scalar("SELECT name FROM rooms WHERE id = @0", own);
+
+                a.Send(150);
+                string categories = a.Receive(452);
+                Assert.Contains("Guest Rooms\u0002", categories);
+                Assert.DoesNotContain("Staff", categories);
+                a.Receive(451);
+                a.Send(151);
+                Assert.Equal(Wired(2, 3) + "Trading\u0002" + Wired(4) + "Chill\u0002", a.Receive(221));
+                a.Send(16);
+                Assert.StartsWith(Wired(0, 5) + "\u0002" + Wired(1, own, 1) + ownName + "\u0002" + a.Name + "\u0002", a.Receive(451));
+                a.Send(264);
+                Assert.StartsWith(Wired(0, 2) + "\u0002", a.Receive(451));
+                a.Send(17, ownName);
+                Assert.StartsWith(own + "\t" + ownName + "\t" + a.Name + "\t", a.Receive(55));
+
+                a.Send(19, Wired(own));
+                a.Send(19, Wired(own));
+                a.Send(18);
+                // the search id goes up after the recommended rooms
+                Assert.StartsWith(Wired(1, 6) + "\u0002" + Wired(1, own), a.Receive(451));
+                Assert.Equal(1, ServerFixture.Int("SELECT COUNT(*) FROM users_favourites WHERE userid = @0", a.ID));
+                a.Send(20, Wired(own));
+                a.Send(18);
+                Assert.Equal(Wired(1, 6) + "\u0002" + Wired(0), a.Receive(451));
+
+                a.Enter(1, true);
+                a.Send(154, Wired(1));
+                Assert.Equal(Wired(1, 1) + a.Name + "\u0002", a.Receive(220));
+                a.Send(182);
+                Assert.Equal("0", a.Receive(258));
+            }
+        }
+
+        [Fact]
+        public void OwnRoomIsCreatedChangedAndRated()
+        {
+            using (TestClient owner = ServerFixture.Login("creator"))
+            using (TestClient other = ServerFixture.Login("other"))
+            {
+                owner.Send(29, "/first floor/My room/model_a/password/1");
+                string created = owner.Receive(59);
+                int room = int.Parse(created.Split('\r')[0]);
+                Assert.Equal(room + "\rMy room", created);
+                Assert.Equal(2, ServerFixture.Int("SELECT state FROM rooms WHERE id = @0 AND owner = @1", room, owner.Name));
+
+                owner.Send(24, room + "/Better room/open/0");
+                owner.Send(25, "/" + room + "/description=Come in\rpassword=\rallsuperuser=1\rmaxvisitors=30");
+                owner.Send(153, Wired(room, 3));
+                other.Send(24, room + "/Stolen/open/0");
+                other.Send(153, Wired(room, 5));
+                other.Sync();
+                owner.Send(21, room.ToString());
+                Assert.Equal(Wired(1, 0, room) + owner.Name + "\u0002model_a\u0002Better room\u0002Come in\u0002" + Wired(0, 3, 0, 30), owner.Receive(54));
+                owner.Send(152, Wired(room));
+                Assert.Equal(Wired(room, 3), owner.Receive(222));
+
+                owner.Enter(room);
+                other.Enter(room);
+                other.Send(261, Wired(1));
+                Assert.Equal(Wired(1), other.Receive(345));
+                other.Send(261, Wired(1));
+                owner.Send(261, Wired(1));
+                owner.Sync();
+                Assert.Equal(1, ServerFixture.Int("SELECT SUM(vote) FROM room_votes WHERE roomid = @0", room));
+                owner.Send(59);
+                Assert.Equal(Wired(1), owner.Receive(345));
+            }
+        }
+
+        [Fact]
+        public void RoomEventIsCreatedShownEditedAndEnded()
+        {
+            using (TestClient owner = ServerFixture.Login("host"))
+            using (TestClient visitor = ServerFixture.Login("visitor"))
+            {
+                int room = ServerFixture.NewRoom(owner.Name);
+                owner.Enter(room);
+                visitor.Enter(room);
+                visitor.Send(345);
+                Assert.Equal(Wired(0, 0), visitor.Receive(367));
+                owner.Send(345);
+                Assert.Equal(Wired(1, 0), owner.Receive(367));
+                owner.Send(346, Wired(2) + Str("Party") + Str("Dance all night"));
+                string shown = owner.ID + "\u0002" + owner.Name + "\u0002" + room + "\u0002" + Wired(2) + "Party\u0002Dance all night\u0002";
+                Assert.StartsWith(shown, visitor.Receive(370));
+                owner.Send(345);
+                Assert.Equal(Wired(0, 0), owner.Receive(367));
+
+                visitor.Send(57);
+                visitor.Send(59);
+                Assert.StartsWith(shown, visitor.Receive(370));
+                owner.Send(348, Wired(2) + Str("Quiz") + Str("Questions"));
+                Assert.Contains("Quiz\u0002Questions\u0002", visitor.Receive(370));
+                visitor.Send(350, Wired(2));
+                Assert.Contains(Wired(2) + "Quiz\u0002", visitor.Receive(351));
+                owner.Send(347);
+                Assert.Equal("-1\u0002", visitor.Receive(370));
+                visitor.Send(350, Wired(2));
+                Assert.Equal(Wired(2, 0), visitor.Receive(351));
+            }
+        }
+    }
+}
