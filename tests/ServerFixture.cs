@@ -100,6 +100,15 @@ namespace Holo.Tests
         }
 
         /// <summary>
+        /// A new item in the user's hand; its id.
+        /// </summary>
+        public static int Give(int userID, int templateID, string var = "")
+        {
+            Exec("INSERT INTO furniture(tid,ownerid,var) VALUES (@0,@1,@2)", templateID, userID, var);
+            return Int("SELECT MAX(id) FROM furniture");
+        }
+
+        /// <summary>
         /// A new user row, and a connection that has had its hello.
         /// </summary>
         public static TestClient Connect(string prefix, int rank = 1, int credits = 100)

@@ -106,7 +106,7 @@ namespace Holo.Source.Virtual
 
                     if ((template.posterString != null && (template.posterString[0] == "wallpaper" || template.posterString[0] == "landscape")) || template.Sprite == "floor")
                     {
-                        double value = double.Parse(data[4].Replace('.', ','));
+                        double value = double.Parse(data[4], System.Globalization.CultureInfo.InvariantCulture);
                         Holo.Managers.catalogueManager.handlePurchase(template.ID, reciverid, 0, value, presentID);
                     }
                     else if (template.Sprite.StartsWith("prizetrophy"))
