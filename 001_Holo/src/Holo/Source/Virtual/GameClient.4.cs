@@ -230,7 +230,8 @@ namespace Holo.Source.Virtual
                 {
                     virtualUser partner = mUser.Room.getUser(partnerUId);
                     if(partner.statusManager.containsStatus("trd"))
-                        mUser._tradePartnerUID = partnerUId;
+                        return;
+                    mUser._tradePartnerUID = partnerUId;
                     mUser.statusManager.addStatus("trd", "");
                     mUser.roomUser.Refresh();
                     partner._tradePartnerUID = mUser.roomUser.roomUID;
