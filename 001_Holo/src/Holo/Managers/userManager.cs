@@ -64,7 +64,7 @@ namespace Holo.Managers
             using (DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
             {
                 dbClient.AddParamWithValue("userid", userID);
-                return dbClient.ReadString("SELECT reason FROM users_bans WHERE userid = @userid");
+                return dbClient.ReadString("SELECT reason FROM users_bans WHERE userid = @userid AND ban_expire > NOW()");
             }
         }
         private static List<virtualUser> Users
