@@ -41,9 +41,10 @@ namespace Holo.Tests
                 a.Send(18);
                 Assert.Equal(Wired(1, 6) + "\u0002" + Wired(0), a.Receive(451));
 
-                a.Enter(1, true);
-                a.Send(154, Wired(1));
-                Assert.Equal(Wired(1, 1) + a.Name + "\u0002", a.Receive(220));
+                int lobby = ServerFixture.NewPublicRoom();
+                a.Enter(lobby, true);
+                a.Send(154, Wired(lobby));
+                Assert.Equal(Wired(lobby, 1) + a.Name + "\u0002", a.Receive(220));
                 a.Send(182);
                 Assert.Equal("0", a.Receive(258));
             }

@@ -15,7 +15,7 @@ namespace Holo.Tests
                 ServerFixture.Exec("INSERT IGNORE INTO recycler_rewards(itemcount,tid,minutes) VALUES (1,22,0)");
                 int chair = ServerFixture.Give(user.ID, 1), table = ServerFixture.Give(user.ID, 2);
                 int foreign = ServerFixture.Give(user.ID + 1000, 1);
-                user.Enter(1, true);
+                user.Enter(ServerFixture.NewPublicRoom(), true);
                 user.Send(222);
                 Assert.Equal(Wired(2, 1, 22, 0, 5, 22, 30), user.Receive(303));
                 user.Send(223);
@@ -47,8 +47,9 @@ namespace Holo.Tests
             using (TestClient b = ServerFixture.Login("traderb"))
             {
                 int chair = ServerFixture.Give(a.ID, 1), trophy = ServerFixture.Give(a.ID, 9), table = ServerFixture.Give(b.ID, 2);
-                a.Enter(1, true);
-                b.Enter(1, true);
+                int lobby = ServerFixture.NewPublicRoom();
+                a.Enter(lobby, true);
+                b.Enter(lobby, true);
                 a.Send(71, "2");
                 Assert.Contains("trd", b.Receive(34));
                 Assert.Equal(a.Name + "\tfalse\t\r" + b.Name + "\tfalse\t\r", a.Receive(108));
@@ -86,7 +87,7 @@ namespace Holo.Tests
                 b.Receive(108);
                 using (TestClient c = ServerFixture.Login("traderc"))
                 {
-                    c.Enter(1, true);
+                    c.Enter(lobby, true);
                     c.Send(71, "2");
                     Assert.Null(c.TryReceive(108, 800));
                 }

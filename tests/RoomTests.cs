@@ -11,6 +11,7 @@ namespace Holo.Tests
         [Fact]
         public void PublicRoomIsEnteredAndLeft()
         {
+            ServerFixture.WaitUntil(() => !roomManager.containsRoom(1));
             using (TestClient a = ServerFixture.Login("lobbya"))
             using (TestClient b = ServerFixture.Login("lobbyb"))
             {

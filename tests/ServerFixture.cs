@@ -100,6 +100,15 @@ namespace Holo.Tests
         }
 
         /// <summary>
+        /// A new public room of its own, on the lobby's model; its id.
+        /// </summary>
+        public static int NewPublicRoom()
+        {
+            Exec("INSERT INTO rooms(name,model,publicroom) VALUES (@0,'newbie_lobby',1)", NewName("lobby"));
+            return Int("SELECT MAX(id) FROM rooms");
+        }
+
+        /// <summary>
         /// A new item in the user's hand; its id.
         /// </summary>
         public static int Give(int userID, int templateID, string var = "")
