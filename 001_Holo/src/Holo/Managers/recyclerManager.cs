@@ -14,7 +14,7 @@ namespace Holo.Managers
     {
         private class recyclerSession
         {
-            internal int itemCount;
+            internal int templateID, Minutes;
             internal DateTime Started;
         }
         private static Dictionary<int, recyclerSession> Sessions = new Dictionary<int, recyclerSession>();
@@ -57,8 +57,10 @@ namespace Holo.Managers
         }
         public static void createSession(int userID, int itemCount)
         {
+            DataRow Reward = getReward(itemCount);
             recyclerSession Session = new recyclerSession();
-            Session.itemCount = itemCount;
+            Session.templateID = Convert.ToInt32(Reward["tid"]);
+            Session.Minutes = Convert.ToInt32(Reward["minutes"]);
             Session.Started = DateTime.Now;
             lock (Sessions) Sessions[userID] = Session;
         }
@@ -66,7 +68,7 @@ namespace Holo.Managers
         {
             recyclerSession Session;
             lock (Sessions) Session = Sessions[userID];
-            double Left = Convert.ToInt32(getReward(Session.itemCount)["minutes"]) - (DateTime.Now - Session.Started).TotalMinutes;
+            double Left = Session.Minutes - (DateTime.Now - Session.Started).TotalMinutes;
             return Left > 0 ? (int)Math.Ceiling(Left) : 0;
         }
         public static bool sessionReady(int userID)
@@ -83,7 +85,7 @@ namespace Holo.Managers
                 return Encoding.encodeVL64(0);
             int Left = minutesLeft(userID);
             int templateID;
-            lock (Sessions) templateID = Convert.ToInt32(getReward(Sessions[userID].itemCount)["tid"]);
+            lock (Sessions) templateID = Sessions[userID].templateID;
             return Left > 0 ? Encoding.encodeVL64(1) + Encoding.encodeVL64(templateID) + Encoding.encodeVL64(Left) : Encoding.encodeVL64(2) + Encoding.encodeVL64(templateID);
         }
 
@@ -93,7 +95,7 @@ namespace Holo.Managers
         public static void rewardSession(int userID)
         {
             int templateID;
-            lock (Sessions) templateID = Convert.ToInt32(getReward(Sessions[userID].itemCount)["tid"]);
+            lock (Sessions) templateID = Sessions[userID].templateID;
             using (DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
             {
                 dbClient.AddParamWithValue("userid", userID);
