@@ -11,11 +11,19 @@ namespace Holo.Tests
         public void NavigatorListsRooms()
         {
             using (TestClient a = ServerFixture.Login("navigator"))
+            using (TestClient b = ServerFixture.Login("navfriend"))
+            using (TestClient c = ServerFixture.Login("navfriend"))
             {
+                ServerFixture.Exec("INSERT INTO messenger_friendships(userid,friendid) VALUES (@0,@1),(@2,@0)", a.ID, b.ID, c.ID);
                 a.Send(12);
                 a.Receive(12);
-                int own = ServerFixture.NewRoom(a.Name);
+                int own = ServerFixture.NewRoom(a.Name), empty = ServerFixture.NewRoom(a.Name);
                 string ownName = (string)ServerFixture.Scalar("SELECT name FROM rooms WHERE id = @0", own);
+                b.Enter(own);
+                c.Enter(own);
+                // each entry: its friends inside, counted afresh, and the trading flag
+                Func<int, int, string> entry = (id, inside) => Wired(id, 1) + ServerFixture.Scalar("SELECT name FROM rooms WHERE id = @0", id) + "\u0002" + a.Name + "\u0002" + Wired(0, inside, 25) + "\u0002"
+                    + Wired(inside, 0, ServerFixture.Int("SELECT COUNT(*) FROM room_votes WHERE id = @0", id), 0, 0, 0);
 
                 a.Send(150);
                 string categories = a.Receive(452);
@@ -25,7 +33,7 @@ namespace Holo.Tests
                 a.Send(151);
                 Assert.Equal(Wired(2, 3) + "Trading\u0002" + Wired(4) + "Chill\u0002", a.Receive(221));
                 a.Send(16);
-                Assert.StartsWith(Wired(0, 5) + "\u0002" + Wired(1, own, 1) + ownName + "\u0002" + a.Name + "\u0002", a.Receive(451));
+                Assert.Equal(Wired(0, 5) + "\u0002" + Wired(2) + entry(own, 2) + entry(empty, 0), a.Receive(451));
                 a.Send(264);
                 Assert.StartsWith(Wired(0, 2) + "\u0002", a.Receive(451));
                 a.Send(17, ownName);
@@ -40,6 +48,10 @@ namespace Holo.Tests
                 a.Send(20, Wired(own));
                 a.Send(18);
                 Assert.Equal(Wired(1, 6) + "\u0002" + Wired(0), a.Receive(451));
+                // without the messenger open nobody counts as a friend
+                b.Send(19, Wired(own));
+                b.Send(18);
+                Assert.Contains(a.Name + "\u0002" + Wired(0, 2, 25) + "\u0002" + Wired(0, 0), b.Receive(451));
 
                 int lobby = ServerFixture.NewPublicRoom();
                 a.Enter(lobby, true);

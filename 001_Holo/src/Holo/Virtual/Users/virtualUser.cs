@@ -66,16 +66,15 @@ namespace Holo.Virtual.Users
                             client4.getInt("SELECT count(vote)from room_votes WHERE id = '" + row["id"] + "'");
                             num10 = client4.getInt("SELECT icon FROM rooms WHERE id = '" + row["id"] + "'");
                         }
-                        // num6 is declared outside the row loop, so it is not reset between rooms.
-                        // Each room sends the running total so far.
+                        num6 = 0;
                         Hashtable hashtable = new Hashtable(column.Table.Rows.Count);
                         string s = "";
                         foreach (DataRow row2 in column.Table.Rows)
                         {
                             hashtable.Add(Convert.ToInt32(row2["id"]), Convert.ToInt32(row2["id"]));
-                            s = s + Convert.ToString(row2["id"]);
+                            s = Convert.ToString(row2["id"]);
                             s = s.Substring(0, s.Length);
-                            if ((s.Length > 0) && this.Messenger.hasFriendship(Convert.ToInt32(s)))
+                            if ((s.Length > 0) && this.Messenger != null && this.Messenger.hasFriendship(Convert.ToInt32(s)))
                             {
                                 hashtable.Remove(Convert.ToInt32(row2["id"]));
                                 num6++;
@@ -142,14 +141,15 @@ namespace Holo.Virtual.Users
                             str = client2.getString("SELECT name FROM room_categories WHERE id = '" + num3 + "'");
                             num8 = client2.getInt("SELECT icon FROM rooms WHERE id = '" + row["id"] + "'");
                         }
+                        num4 = 0;
                         Hashtable hashtable = new Hashtable(column.Table.Rows.Count);
                         string s = "";
                         foreach (DataRow row2 in column.Table.Rows)
                         {
                             hashtable.Add(Convert.ToInt32(row2["id"]), Convert.ToInt32(row2["id"]));
-                            s = s + Convert.ToString(row2["id"]);
+                            s = Convert.ToString(row2["id"]);
                             s = s.Substring(0, s.Length);
-                            if ((s.Length > 0) && this.Messenger.hasFriendship(Convert.ToInt32(s)))
+                            if ((s.Length > 0) && this.Messenger != null && this.Messenger.hasFriendship(Convert.ToInt32(s)))
                             {
                                 hashtable.Remove(Convert.ToInt32(row2["id"]));
                                 num4++;
@@ -258,20 +258,20 @@ namespace Holo.Virtual.Users
                         // Removing the room from the map has no effect on the output.
                         hashtable.Remove(Convert.ToInt32(row3["id"]));
                         builder.Append(string.Concat(new object[] { Encoding.encodeVL64(Convert.ToInt32(row3["id"])), Encoding.encodeVL64(Convert.ToInt32(row3["level"])), Convert.ToString(row3["name"]), Convert.ToChar(2), Convert.ToString(row3["owner"]), Convert.ToChar(2), Encoding.encodeVL64(Convert.ToInt32(row3["state"])), Encoding.encodeVL64(Convert.ToInt32(row3["visitors_now"])), Encoding.encodeVL64(Convert.ToInt32(row3["visitors_max"])), Convert.ToString(row3["description"]), Convert.ToChar(2) }));
+                        num = 0;
                         Hashtable hashtable2 = new Hashtable(column2.Table.Rows.Count);
                         string s = "";
                         foreach (DataRow row2 in column2.Table.Rows)
                         {
                             hashtable2.Add(Convert.ToInt32(row2["id"]), Convert.ToInt32(row2["id"]));
-                            s = s + Convert.ToString(row2["id"]);
+                            s = Convert.ToString(row2["id"]);
                             s = s.Substring(0, s.Length);
-                            if ((s.Length > 0) && this.Messenger.hasFriendship(Convert.ToInt32(s)))
+                            if ((s.Length > 0) && this.Messenger != null && this.Messenger.hasFriendship(Convert.ToInt32(s)))
                             {
                                 hashtable2.Remove(Convert.ToInt32(row2["id"]));
                                 num++;
                             }
                         }
-                        // num is declared outside the room loop, so it is not reset between rooms.
                         builder.Append(Encoding.encodeVL64(num));
                         if (Convert.ToString(num4) == "1")
                         {
@@ -330,32 +330,29 @@ namespace Holo.Virtual.Users
                         num5 = client2.getInt("SELECT count(vote)from room_votes WHERE id = '" + row["id"] + "'");
                         num6 = client2.getInt("SELECT icon FROM rooms WHERE id = '" + row["id"] + "'");
                     }
+                    num2 = 0;
                     Hashtable hashtable = new Hashtable(column.Table.Rows.Count);
                     string s = "";
                     foreach (DataRow row2 in column.Table.Rows)
                     {
                         hashtable.Add(Convert.ToInt32(row2["id"]), Convert.ToInt32(row2["id"]));
-                        s = s + Convert.ToString(row2["id"]);
+                        s = Convert.ToString(row2["id"]);
                         s = s.Substring(0, s.Length);
-                        if ((s.Length > 0) && this.Messenger.hasFriendship(Convert.ToInt32(s)))
+                        if ((s.Length > 0) && this.Messenger != null && this.Messenger.hasFriendship(Convert.ToInt32(s)))
                         {
                             hashtable.Remove(Convert.ToInt32(row2["id"]));
                             num2++;
                         }
                     }
                     builder.Append(Encoding.encodeVL64(num2));
-                    // Only when trading is 1 does the entry get a single 1. Otherwise a second
-                    // header and vote/icon block is written first. Both branches then append the
-                    // block on line 312.
+                    // The category's trading flag is sent as 1 when it equals 1, else 0.
                     if (Convert.ToString(num4) == "1")
                     {
                         builder.Append(Encoding.encodeVL64(1));
                     }
                     else
                     {
-                        builder.Append(Encoding.encodeVL64(UserSearchID));
-                        builder.Append(Encoding.encodeVL64(5) + Convert.ToChar(2));
-                        builder.Append(Encoding.encodeVL64(num5) + Encoding.encodeVL64(0) + Encoding.encodeVL64(num6) + Encoding.encodeVL64(0) + Convert.ToChar(2));
+                        builder.Append(Encoding.encodeVL64(0));
                     }
                     builder.Append(Encoding.encodeVL64(num5) + Encoding.encodeVL64(0) + Encoding.encodeVL64(num6) + Encoding.encodeVL64(0));
                 }
