@@ -92,6 +92,8 @@ namespace Holo.Tests
                 b.Enter(room);
                 a.Send(262, Wired(b.ID));
                 Assert.Equal(Wired(0, room), a.Receive(286));
+                a.Send(15);
+                Assert.Equal(Wired(0, 1, b.ID) + "hi\u0002" + Wired(1, 1) + "hd-180-1\u0002today\u0002", a.Receive(13));
 
                 a.Send(34, Wired(2, b.ID, stranger.ID) + Str("come over"));
                 Assert.Equal(Wired(a.ID) + "come over\u0002", b.Receive(135));

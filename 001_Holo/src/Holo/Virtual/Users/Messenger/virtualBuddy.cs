@@ -6,12 +6,12 @@ using Ion.Storage;
 namespace Holo.Virtual.Users.Messenger
 {
     /// <summary>
-    /// A friend in the friend list, with the online state last sent.
+    /// A friend in the friend list, with the online and in-a-room states last sent.
     /// </summary>
     public class virtualBuddy
     {
         public int userID;
-        public bool Online;
+        public bool Online, wasInRoom;
         private string Name, Mission, Figure, lastVisit;
 
         public virtualBuddy(int userID)
@@ -28,6 +28,7 @@ namespace Holo.Virtual.Users.Messenger
             Figure = row["figure"].ToString();
             lastVisit = row["lastvisit"].ToString();
             Online = userManager.containsUser(userID);
+            wasInRoom = inRoom;
         }
 
         public bool inRoom

@@ -117,7 +117,7 @@ namespace Holo.Virtual.Users.Messenger
         }
 
         /// <summary>
-        /// The friends who came online or went offline since the last call: 0, the count, then each.
+        /// The friends whose online or in-a-room state changed since the last call: 0, the count, then each.
         /// </summary>
         public string getUpdates()
         {
@@ -125,9 +125,11 @@ namespace Holo.Virtual.Users.Messenger
             int Count = 0;
             foreach (virtualBuddy Buddy in buddyList)
             {
-                if (Buddy.Online != userManager.containsUser(Buddy.userID))
+                bool Online = userManager.containsUser(Buddy.userID), inRoom = Buddy.inRoom;
+                if (Buddy.Online != Online || Buddy.wasInRoom != inRoom)
                 {
-                    Buddy.Online = !Buddy.Online;
+                    Buddy.Online = Online;
+                    Buddy.wasInRoom = inRoom;
                     Updates.Append(Buddy.ToString(false));
                     Count++;
                 }
