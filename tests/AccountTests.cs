@@ -73,7 +73,7 @@ namespace Holo.Tests
                 client.Send(2002);
                 Assert.Contains("dd-MM-yyyy\u0002", client.Receive(257));
                 client.Send(49);
-                Assert.Equal(DateTime.Today.ToShortDateString(), client.Receive(163));
+                Assert.Equal(DateTime.Today.ToString("dd-MM-yyyy"), client.Receive(163));
                 client.Send(315, Wired(1234));
                 Assert.Equal(Wired(1234), client.Receive(354));
                 client.Send(360);
@@ -112,7 +112,7 @@ namespace Holo.Tests
                 client.Send(8);
                 Assert.Equal("42", client.Receive(6));
                 client.Send(26);
-                Assert.Equal("club_habbo\u0002" + Wired(12, 3, 1, 1), client.Receive(7));
+                Assert.Equal("club\u0002" + Wired(12, 3, 1, 1), client.Receive(7));
                 client.Send(157);
                 Assert.Equal(Wired(2) + "ADM\u0002HC1\u0002" + Wired(1) + "ADM\u0002", client.Receive(229));
                 client.Send(158, Wired(2) + Str("HC1"));

@@ -45,7 +45,7 @@ namespace Holo.Tests
                 buyer.Send(100, Purchase(2, "b9", "Winner"));
                 Assert.Equal("12", buyer.Receive(6));
                 buyer.Sync();
-                Assert.Equal(buyer.Name + "\t" + DateTime.Today.ToShortDateString() + "\tWinner", ServerFixture.Scalar("SELECT var FROM furniture WHERE ownerid = @0 AND tid = 9", buyer.ID));
+                Assert.Equal(buyer.Name + "\t" + DateTime.Today.ToString("dd-MM-yyyy") + "\tWinner", ServerFixture.Scalar("SELECT var FROM furniture WHERE ownerid = @0 AND tid = 9", buyer.ID));
 
                 buyer.Send(100, Purchase(1, "wallpaper", "201"));
                 Assert.Equal("10", buyer.Receive(6));

@@ -39,6 +39,10 @@ namespace Holo.Tests
                 b.Send(53);
                 Assert.Equal("2", a.Receive(29));
                 Assert.Equal(0, ServerFixture.Int("SELECT roomid FROM users WHERE id = @0", b.ID));
+                // a connection reset by the client leaves the room too
+                b.Enter(1, true);
+                a.Reset();
+                Assert.Equal("1", b.Receive(29));
             }
             ServerFixture.WaitUntil(() => !roomManager.containsRoom(1));
             Assert.Equal(0, ServerFixture.Int("SELECT visitors_now FROM rooms WHERE id = 1"));
@@ -76,6 +80,7 @@ namespace Holo.Tests
                 guest.Receive(19);
                 guest.Send(57);
                 guest.Receive(131);
+                Assert.Null(guest.TryReceive(131, 800));
                 owner.Enter(bell);
                 guest.Send(2, "@" + Wired(bell));
                 guest.Receive(19);
@@ -152,6 +157,9 @@ namespace Holo.Tests
                 Assert.Equal(Wired(1) + "hey\u0002", b.Receive(26));
                 b.Send(56, Str(a.Name + " psst"));
                 Assert.Equal(Wired(2) + "psst\u0002", a.Receive(25));
+                // ':' and no command is chat
+                a.Send(52, Str(":) nice room"));
+                Assert.Equal(Wired(1) + ":) nice room\u0002", b.Receive(24));
 
                 b.Send(319, Str(a.Name));
                 Assert.Equal(Wired(1), b.Receive(419));

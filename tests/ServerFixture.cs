@@ -270,6 +270,15 @@ namespace Holo.Tests
             Receive(354);
         }
 
+        /// <summary>
+        /// Closes with a reset instead of a goodbye.
+        /// </summary>
+        public void Reset()
+        {
+            client.Client.LingerState = new LingerOption(true, 0);
+            client.Client.Close();
+        }
+
         public void Dispose()
         {
             client.Close();

@@ -54,13 +54,6 @@ namespace Holo.Source.Virtual
                         // State 1: Doorbell
                         if (mAccess == 1)
                         {
-                            // Room has active room object for staff rings (ROOM ACTIVE)
-                            if (!Managers.roomManager.containsRoom(mUser._roomID))
-                            {
-                                mResponse.Initalize(131);
-                                SendResponse();
-                            }
-
                             // The room is only in the manager while someone is inside; with nobody
                             // to hear the ring the visitor is refused and the method ends.
                             if (!Managers.roomManager.containsRoom(mUser._roomID))

@@ -111,7 +111,7 @@ namespace Holo.Source.Virtual
                     }
                     else if (template.Sprite.StartsWith("prizetrophy"))
                     {
-                        string customVar = mUser._Username + "\t" + DateTime.Today.ToShortDateString() + "\t" + data[4];
+                        string customVar = mUser._Username + "\t" + DateTime.Today.ToString("dd-MM-yyyy") + "\t" + data[4];
                         using (DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
                         {
                             dbClient.AddParamWithValue("var", customVar);

@@ -110,7 +110,9 @@ namespace Holo.Source.Virtual
             {
                 try
                 {
-                    this.mSocket.Shutdown(SocketShutdown.Both);
+                    //a reset connection can't be shut down; it is closed and cleaned up all the same
+                    try { this.mSocket.Shutdown(SocketShutdown.Both); }
+                    catch (SocketException) { }
                     this.mSocket.Close();
                     this.mSocket.Dispose();
 
@@ -470,7 +472,7 @@ namespace Holo.Source.Virtual
         private void GDATE()
         {
             this.mResponse.Initalize(163);
-            this.mResponse.Append(DateTime.Today.ToShortDateString());
+            this.mResponse.Append(DateTime.Today.ToString("dd-MM-yyyy"));
             this.SendResponse();
         }
         //Redeem voucher code

@@ -178,7 +178,7 @@ namespace Holo.Virtual.Users
             using (DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
                 row = dbClient.ReadDataRow("SELECT days_left,months_expired,months_left FROM users_club WHERE userid = '" + ID + "'");
             FuseBuilder Message = new FuseBuilder(7);
-            Message.AppendString("club_habbo");
+            Message.AppendString("club");
             Message.AppendWired(row == null ? 0 : row["days_left"]);
             Message.AppendWired(row == null ? 0 : row["months_expired"]);
             Message.AppendWired(row == null ? 0 : row["months_left"]);

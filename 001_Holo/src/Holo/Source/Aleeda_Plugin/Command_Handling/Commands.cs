@@ -43,7 +43,7 @@ namespace Holo.Source.Aleeda_Plugin.Command_Handling
         }
 
         /// <summary>
-        /// Returns true whether or not the first word is a known command.
+        /// Returns true only when the first word is a listed command and it ran.
         /// </summary>
         public bool BoolCommand(string command)
         {
@@ -57,8 +57,9 @@ namespace Holo.Source.Aleeda_Plugin.Command_Handling
                 // method leaves methodInfo null.
                 MethodInfo methodInfo = typeof(Commands).GetMethod(args[0], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 methodInfo.Invoke(this, null);
+                return true;
             }
-            return true;
+            return false;
         }
 
 
