@@ -232,6 +232,7 @@ namespace Holo.Tests
                 diver.Send(75, Encoding.encodeB64(26) + Encoding.encodeB64(3));
                 Assert.Equal("cam1 targetcamera 1", judge.Receive(71, 15000));
                 judge.Send(104, "7");
+                judge.Sync();
                 diver.Send(106, "jump!");
                 Assert.Equal("1\rjump!", judge.Receive(74));
                 diver.Send(107, "12,10");
