@@ -42,10 +42,11 @@ namespace Holo.Tests
                 Assert.Equal(3, ServerFixture.Int("SELECT COUNT(*) FROM furniture WHERE ownerid = @0 AND tid = 1", buyer.ID));
                 Assert.Equal(1, ServerFixture.Int("SELECT COUNT(*) FROM furniture WHERE ownerid = @0 AND tid = 2", buyer.ID));
 
-                buyer.Send(100, Purchase(2, "b9", "Winner"));
+                // a gift keeps its item's own setup
+                buyer.Send(100, Purchase(2, "b9", "Winner", friend.Name));
                 Assert.Equal("12", buyer.Receive(6));
                 buyer.Sync();
-                Assert.Equal(buyer.Name + "\t" + DateTime.Today.ToString("dd-MM-yyyy") + "\tWinner", ServerFixture.Scalar("SELECT var FROM furniture WHERE ownerid = @0 AND tid = 9", buyer.ID));
+                Assert.Equal(buyer.Name + "\t" + DateTime.Today.ToString("dd-MM-yyyy") + "\tWinner", ServerFixture.Scalar("SELECT var FROM furniture WHERE id = (SELECT itemid FROM furniture_presents WHERE id = (SELECT MAX(id) FROM furniture WHERE ownerid = @0 AND tid = 8))", friend.ID));
 
                 buyer.Send(100, Purchase(1, "wallpaper", "201"));
                 Assert.Equal("10", buyer.Receive(6));
@@ -58,6 +59,8 @@ namespace Holo.Tests
 
                 buyer.Send(100, Purchase(1, "a1", "", "nobody"));
                 Assert.Equal("nobody", buyer.Receive(76));
+                buyer.Send(100, Purchase(99, "a1"));
+                buyer.Sync();
                 buyer.Send(100, Purchase(2, "b17"));
                 buyer.Receive(68);
                 Assert.Equal(8, ServerFixture.Int("SELECT credits FROM users WHERE id = @0", buyer.ID));
@@ -73,14 +76,17 @@ namespace Holo.Tests
                 int room = ServerFixture.NewRoom(owner.Name);
                 int chair = ServerFixture.Give(owner.ID, 1);
                 int table = ServerFixture.Give(owner.ID, 2);
-                int pad = ServerFixture.Give(owner.ID, 7, "20");
-                int wallpaper = ServerFixture.Give(owner.ID, 4, "201");
+                owner.Send(100, Purchase(1, "a7"));
+                owner.Receive(6);
+                owner.Sync();
+                int pad = ServerFixture.Int("SELECT MAX(id) FROM furniture WHERE ownerid = @0 AND tid = 7", owner.ID);
+                int wallpaper = ServerFixture.Give(owner.ID, 4, "201"), second = ServerFixture.Give(owner.ID, 2);
                 owner.Enter(room);
                 guest.Enter(room);
                 owner.Send(65, "new");
                 string hand = owner.Receive(140);
                 Assert.StartsWith("SI\u001e" + chair + "\u001e0\u001eS\u001e" + chair + "\u001echair_polyfon\u001e1\u001e1\u001e\u001e/", hand);
-                Assert.EndsWith("\r4", hand);
+                Assert.EndsWith("\r5", hand);
 
                 owner.Send(90, chair + " 3 3 2");
                 Assert.StartsWith(chair + "\u0002chair_polyfon\u0002" + Wired(3, 3, 1, 1, 2), guest.Receive(93));
@@ -95,9 +101,16 @@ namespace Holo.Tests
                 guest.Send(75, Encoding.encodeB64(5) + Encoding.encodeB64(3));
                 Assert.Null(owner.TryReceive(34, 1200));
 
-                owner.Send(73, table + " 5 5 2");
-                Assert.StartsWith(table + "\u0002table_polyfon_small\u0002" + Wired(5, 5, 2, 2, 2), guest.Receive(95));
-                Assert.Equal(5, ServerFixture.Int("SELECT y FROM furniture WHERE id = @0", table));
+                // the table's own tiles don't stand in its way
+                owner.Send(73, table + " 5 4 2");
+                Assert.StartsWith(table + "\u0002table_polyfon_small\u0002" + Wired(5, 4, 2, 2, 2), guest.Receive(95));
+                Assert.Equal(4, ServerFixture.Int("SELECT y FROM furniture WHERE id = @0", table));
+                // every tile an item covers must be free floor
+                owner.Send(90, second + " 4 4 0");
+                Assert.Null(guest.TryReceive(93, 800));
+                owner.Send(73, chair + " 6 5 0");
+                Assert.Null(guest.TryReceive(95, 800));
+                Assert.Equal(0, ServerFixture.Int("SELECT roomid FROM furniture WHERE id = @0", second));
 
                 owner.Send(90, pad + " :w=3,2 l=10,31 r");
                 string sticky = guest.Receive(83);
@@ -265,7 +278,12 @@ namespace Holo.Tests
                 Assert.EndsWith("\t2,2,1,#74F5F5,200", guest.Receive(85));
                 owner.Send(343);
                 Assert.EndsWith("\t1,2,1,#74F5F5,200", guest.Receive(85));
+                owner.Send(343);
+                Assert.EndsWith("\t2,2,1,#74F5F5,200", guest.Receive(85));
                 Assert.Equal("1,#74F5F5,200", ServerFixture.Scalar("SELECT preset_2 FROM furniture_moodlight WHERE id = @0", dimmer));
+                owner.Send(67, "new stuff " + dimmer);
+                guest.Receive(84);
+                Assert.Equal(0, ServerFixture.Int("SELECT roomid FROM furniture_moodlight WHERE id = @0", dimmer));
             }
         }
     }

@@ -136,7 +136,8 @@ namespace Holo.Managers
 
         /// <summary>
         /// Sets up the item just bought (the newest): it goes into the present, gets the wallpaper,
-        /// floor or landscape value, a linked second teleporter, or its dimmer presets.
+        /// floor or landscape value, a linked second teleporter, its dimmer presets, or a pad's
+        /// 20 stickies.
         /// </summary>
         public static void handlePurchase(int templateID, int receiverID, int roomID, double value, int presentID)
         {
@@ -163,6 +164,11 @@ namespace Holo.Managers
                 }
                 else if (Template.Sprite.StartsWith("dimmer_") || Template.Sprite == "roomdimmer")
                     dbClient.ExecuteQuery("INSERT INTO furniture_moodlight(id,roomid) VALUES (@itemid,'0')");
+                else if (Template.Sprite.StartsWith("post.it"))
+                {
+                    dbClient.AddParamWithValue("stickies", 20);
+                    dbClient.ExecuteQuery("UPDATE furniture SET var = @stickies WHERE id = @itemid");
+                }
             }
         }
 

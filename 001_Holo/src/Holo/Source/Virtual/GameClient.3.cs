@@ -17,7 +17,7 @@ namespace Holo.Source.Virtual
             string[] data = mRequest.Content.Split(Convert.ToChar(13));
             string pageIndex = data[1], itemID = data[3];
             Holo.Source.Virtual.Catalogue.cataloguePage page = Holo.Managers.catalogueManager.getPage(pageIndex);
-            Holo.Source.Virtual.Catalogue.catalogueProduct product = Holo.Managers.catalogueManager.getProduct(itemID, page.IndexID);
+            Holo.Source.Virtual.Catalogue.catalogueProduct product = page == null ? null : Holo.Managers.catalogueManager.getProduct(itemID, page.IndexID);
 
             if (page != null && product != null)
             {
@@ -55,10 +55,9 @@ namespace Holo.Source.Virtual
                             }
                         }
                     }
-                    template = Holo.Managers.catalogueManager.generatePresent();
                     using (DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
                     {
-                        dbClient.AddParamWithValue("tid", template.ID);
+                        dbClient.AddParamWithValue("tid", Holo.Managers.catalogueManager.generatePresent().ID);
                         dbClient.AddParamWithValue("reciver", reciverid);
                         dbClient.AddParamWithValue("var", "!" + Holo.Managers.stringManager.filterSwearwords(data[7]));
                         dbClient.ExecuteQuery("INSERT INTO furniture(tid,ownerid,var) VALUES (@tid,@reciver,@var)");
@@ -118,6 +117,7 @@ namespace Holo.Source.Virtual
                             dbClient.AddParamWithValue("id", Holo.Managers.catalogueManager.lastItemID);
                             dbClient.ExecuteQuery("UPDATE furniture SET var = @var WHERE id = @id");
                         }
+                        Holo.Managers.catalogueManager.handlePurchase(template.ID, reciverid, roomID, 0, presentID);
                     }
                     else
                         Holo.Managers.catalogueManager.handlePurchase(template.ID, reciverid, roomID, 0, presentID);

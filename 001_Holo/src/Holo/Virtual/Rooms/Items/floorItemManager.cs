@@ -84,13 +84,27 @@ namespace Holo.Virtual.Rooms.Items
         }
 
         /// <summary>
-        /// Puts an item from the hand on a free tile of the floor.
+        /// True when every tile the item covers is free floor.
+        /// </summary>
+        private bool tilesFree(floorItem Item)
+        {
+            for (int x = Item.X; x < Item.X + Item.lengthX; x++)
+                for (int y = Item.Y; y < Item.Y + Item.lengthY; y++)
+                    if (x >= Room.sqSTATE.GetLength(0) || y >= Room.sqSTATE.GetLength(1) || x < 0 || y < 0 || Room.sqSTATE[x, y] != 1)
+                        return false;
+            return true;
+        }
+
+        /// <summary>
+        /// Puts an item from the hand on free tiles of the floor.
         /// </summary>
         public void placeItem(int itemID, int templateID, int x, int y, byte typeID, byte rotation)
         {
             if (x >= Room.sqSTATE.GetLength(0) || y >= Room.sqSTATE.GetLength(1) || x < 0 || y < 0 || Room.sqSTATE[x, y] != 1)
                 return;
             floorItem Item = new floorItem(itemID, catalogueManager.getItem(templateID), x, y, rotation, Room.sqHEIGHT[x, y], "");
+            if (!tilesFree(Item))
+                return;
             using (DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
             {
                 dbClient.AddParamWithValue("itemid", itemID);
@@ -109,12 +123,19 @@ namespace Holo.Virtual.Rooms.Items
             if (x >= Room.sqSTATE.GetLength(0) || y >= Room.sqSTATE.GetLength(1) || x < 0 || y < 0)
                 return;
             floorItem Item = getItem(itemID);
-            Item.X = x;
-            Item.Y = y;
-            Item.Z = rotation;
             lock (_Items)
                 _Items.Remove(itemID);
             Room.refreshCollision();
+            //the item's own tiles count as free
+            if (!tilesFree(new floorItem(itemID, Item.Template, x, y, rotation, 0, "")))
+            {
+                addItem(Item);
+                Room.refreshCollision();
+                return;
+            }
+            Item.X = x;
+            Item.Y = y;
+            Item.Z = rotation;
             Item.H = Room.sqHEIGHT[x, y];
             addItem(Item);
             Room.refreshCollision();

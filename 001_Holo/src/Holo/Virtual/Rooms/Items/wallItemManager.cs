@@ -79,6 +79,8 @@ namespace Holo.Virtual.Rooms.Items
                     dbClient.ExecuteQuery("UPDATE furniture SET roomid = '0',wallpos = '',ownerid = @userid WHERE id = @itemid");
                 else
                     dbClient.ExecuteQuery("DELETE FROM furniture WHERE id = @itemid");
+                //a dimmer no longer belongs to the room
+                dbClient.ExecuteQuery("UPDATE furniture_moodlight SET roomid = '0' WHERE id = @itemid");
             }
             FuseBuilder Message = new FuseBuilder(84);
             Message.Append(itemID);

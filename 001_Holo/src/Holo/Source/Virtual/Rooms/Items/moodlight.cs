@@ -35,8 +35,8 @@ namespace Holo.Source.Virtual.Rooms.Items
         }
 
         /// <summary>
-        /// Enabled: the preset is stored and shown; otherwise the dimmer is switched off. The
-        /// dimmer's state goes to the room as a wall item update.
+        /// Enabled: the preset is stored and shown, and the dimmer is on; otherwise the dimmer is
+        /// switched on or off. The dimmer's state goes to the room as a wall item update.
         /// </summary>
         public static void setSettings(int roomID, bool enabled, int presetNumber, int presetType, string presetColor, int presetDarkness)
         {
@@ -50,10 +50,11 @@ namespace Holo.Source.Virtual.Rooms.Items
                 if (enabled)
                     dbClient.ExecuteQuery("UPDATE furniture_moodlight SET enabled = @enabled,current_preset = @current,preset_" + presetNumber + " = @preset WHERE roomid = @roomid");
                 else
-                    dbClient.ExecuteQuery("UPDATE furniture_moodlight SET enabled = @enabled WHERE roomid = @roomid");
+                    dbClient.ExecuteQuery("UPDATE furniture_moodlight SET enabled = 1 - enabled WHERE roomid = @roomid");
                 row = dbClient.ReadDataRow("SELECT * FROM furniture_moodlight WHERE roomid = @roomid");
                 if (row == null)
                     return;
+                enabled = Convert.ToInt32(row["enabled"]) == 1;
                 dbClient.AddParamWithValue("itemid", row["id"]);
                 dbClient.AddParamWithValue("var", (enabled ? 2 : 1) + "," + row["current_preset"] + "," + row["preset_" + row["current_preset"]]);
                 dbClient.ExecuteQuery("UPDATE furniture SET var = @var WHERE id = @itemid");
