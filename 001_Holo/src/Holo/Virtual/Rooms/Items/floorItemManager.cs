@@ -100,11 +100,10 @@ namespace Holo.Virtual.Rooms.Items
         /// </summary>
         public void placeItem(int itemID, int templateID, int x, int y, byte typeID, byte rotation)
         {
-            if (x >= Room.sqSTATE.GetLength(0) || y >= Room.sqSTATE.GetLength(1) || x < 0 || y < 0 || Room.sqSTATE[x, y] != 1)
-                return;
-            floorItem Item = new floorItem(itemID, catalogueManager.getItem(templateID), x, y, rotation, Room.sqHEIGHT[x, y], "");
+            floorItem Item = new floorItem(itemID, catalogueManager.getItem(templateID), x, y, rotation, 0, "");
             if (!tilesFree(Item))
                 return;
+            Item.H = Room.sqHEIGHT[x, y];
             using (DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
             {
                 dbClient.AddParamWithValue("itemid", itemID);
