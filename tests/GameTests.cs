@@ -43,7 +43,10 @@ namespace Holo.Tests
                 Assert.EndsWith(Wired(0), owner.Receive(417));
                 player.Send(309, Wired(gameID, 0));
                 player.Receive(417);
+                // only the owner starts the game
                 player.Send(307, Wired(gameID));
+                Assert.Null(owner.TryReceive(418, 800));
+                owner.Send(307, Wired(gameID));
                 Assert.Equal(Wired(gameID), owner.Receive(418));
                 owner.Send(301);
                 Assert.StartsWith(Wired(0, 1, gameID), owner.Receive(410));

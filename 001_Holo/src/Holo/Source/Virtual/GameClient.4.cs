@@ -590,7 +590,8 @@ namespace Holo.Source.Virtual
                 return;
             int gameId = mRequest.PopWiredInt();
             Games.BattleballGame game = Games.GameManager.GetGame(gameId);
-            if (game == null)
+            //only the game's owner starts it
+            if (game == null || mUser.GamePlayer == null || game.Owner != mUser.GamePlayer)
                 return;
             game.StartGame();
         }
