@@ -1,5 +1,6 @@
 using System;
 using Holo.Managers;
+using Holo.Virtual.Rooms.Pathfinding;
 using Xunit;
 using static Holo.Tests.TestClient;
 
@@ -67,6 +68,12 @@ namespace Holo.Tests
                 Assert.Null(guest.TryReceive(69, 800));
                 guest.Send(57, "/secret");
                 guest.Receive(41);
+                // a ban holds for password rooms too
+                ServerFixture.Exec("INSERT INTO room_bans(roomid,userid,ban_expire) VALUES (@0,@1,NOW() + INTERVAL 1 HOUR)", locked, guest.ID);
+                guest.Send(2, "@" + Wired(locked));
+                guest.Receive(19);
+                guest.Send(57, "/secret");
+                Assert.Equal(Wired(4), guest.Receive(224));
 
                 ServerFixture.Exec("INSERT INTO room_bans(roomid,userid,ban_expire) VALUES (@0,@1,NOW() + INTERVAL 1 HOUR)", open, guest.ID);
                 guest.Send(2, "@" + Wired(open));
@@ -139,6 +146,20 @@ namespace Holo.Tests
         }
 
         [Fact]
+        public void PathStartsOnTheCheapestRoute()
+        {
+            // straight steps cost 10, diagonal ones 14: from S the cheapest way to G runs down the right edge
+            string[] rows = { "..#.#.#", "#.....S", "#......", ".......", ".....#.", "#.#....", "..##..#", "#....G." };
+            byte[,] map = new byte[7, 8];
+            for (int y = 0; y < 8; y++)
+                for (int x = 0; x < 7; x++)
+                    map[x, y] = (byte)(rows[y][x] == '#' ? 0 : 1);
+            IHIPathfinder pathfinder = new IHIPathfinder();
+            pathfinder.ApplyCollisionMap(map, new float[7, 8]);
+            Assert.Equal(new[] { 6, 2 }, pathfinder.Path(6, 1, 5, 7, new bool[7, 8]));
+        }
+
+        [Fact]
         public void ChatIsFilteredAndIgnored()
         {
             using (TestClient a = ServerFixture.Login("talker"))
@@ -177,6 +198,9 @@ namespace Holo.Tests
                 Assert.Equal("You don't have rights to this command!", a.Receive(139));
                 Assert.Null(b.TryReceive(139, 800));
                 admin.Enter(room);
+                admin.Send(52, Str(":ha"));
+                admin.Sync();
+                Assert.Null(b.TryReceive(139, 500));
                 admin.Send(52, Str(":ha party"));
                 Assert.Equal("Message from the hotel management:\rparty\r - " + admin.Name, b.Receive(139));
                 Assert.Null(b.TryReceive(24, 500));

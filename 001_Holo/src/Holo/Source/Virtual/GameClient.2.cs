@@ -22,9 +22,8 @@ namespace Holo.Source.Virtual
                     int mAccess = c.ReadInt32("SELECT state FROM rooms WHERE id = '" + mUser._roomID + "'");
 
                     #region ROOM_FLAT_BANNED
-                    // Ban lookup is skipped when primary access is already granted and for
-                    // password rooms (state 2).
-                    if (!mUser._ROOMACCESS_PRIMARY_OK && mAccess != 2)
+                    // Ban lookup is skipped when primary access is already granted.
+                    if (!mUser._ROOMACCESS_PRIMARY_OK)
                     {
                         if (c.Exists("SELECT roomid FROM room_bans WHERE roomid = '" + mUser._roomID + "' AND userid = '" + mUser.ID + "'"))
                         {

@@ -70,8 +70,10 @@ namespace Holo.Source.Aleeda_Plugin.Command_Handling
         {
             if (rankManager.HasRight(this.User._Rank, "fuse_administrator_access"))
             {
-                // Skips the three characters "ha " so only the alert text remains; input of
-                // exactly "ha" makes Substring throw.
+                // Skips the three characters "ha " so only the alert text remains; "ha" with
+                // no text sends nothing.
+                if (this.command.Length <= 3)
+                    return;
                 string Msg = this.command.Substring(3);
                 string username = this.User._Username;
                 // userManager.sendData goes to all users, while the denial below goes only to the

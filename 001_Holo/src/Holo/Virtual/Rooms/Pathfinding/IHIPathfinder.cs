@@ -153,24 +153,33 @@ namespace Holo.Virtual.Rooms.Pathfinding
                     return;
             }
 
-            // A tile already open may be given the current node as a cheaper parent.
+            // A tile already open may be given the current node as a cheaper parent, with the
+            // cheaper cost. Node IDs run up to LastID, past the heap's count.
             if (Values.Tiles[X, Y] == 1)
             {
                 ushort i = 1;
-                for (; i <= Values.Count; i++)
+                for (; i <= Values.LastID; i++)
                     if (Values.X[i] == X && Values.Y[i] == Y) break;
 
-                if (Values.X[i] == EndX || Values.Y[i] == EndY)
+                if (X == Values.X[Parent] || Y == Values.Y[Parent])
                 {
                     // A straight step costs 10 and a diagonal step 14, roughly 10 times the square
                     // root of 2.
                     if (10 + Values.G[Parent] < Values.G[i])
+                    {
                         Values.Parent[i] = Parent;
+                        Values.G[i] = (ushort)(10 + Values.G[Parent]);
+                        Values.F[i] = (ushort)(Values.G[i] + Values.H[i]);
+                    }
                 }
                 else
                 {
                     if (14 + Values.G[Parent] < Values.G[i])
+                    {
                         Values.Parent[i] = Parent;
+                        Values.G[i] = (ushort)(14 + Values.G[Parent]);
+                        Values.F[i] = (ushort)(Values.G[i] + Values.H[i]);
+                    }
                 }
             }
             else
