@@ -17,19 +17,26 @@ namespace Holo.Tests
                 ServerFixture.Exec("INSERT INTO messenger_friendships(userid,friendid) VALUES (@0,@1),(@2,@0)", a.ID, b.ID, c.ID);
                 a.Send(12);
                 a.Receive(12);
-                int own = ServerFixture.NewRoom(a.Name), empty = ServerFixture.NewRoom(a.Name);
+                int own = ServerFixture.NewRoom(a.Name), empty = ServerFixture.NewRoom(a.Name), trading = ServerFixture.NewRoom(b.Name);
                 string ownName = (string)ServerFixture.Scalar("SELECT name FROM rooms WHERE id = @0", own);
+                ServerFixture.Exec("UPDATE rooms SET category = 4 WHERE id = @0", own);
+                ServerFixture.Exec("UPDATE rooms SET category = 3 WHERE id = @0", trading);
+                ServerFixture.Exec("INSERT INTO room_votes(roomid,userid,vote) VALUES (@0,@1,1),(@0,@2,1)", own, b.ID, c.ID);
                 b.Enter(own);
                 c.Enter(own);
                 // each entry: its friends inside, counted afresh, and the trading flag
                 Func<int, int, string> entry = (id, inside) => Wired(id, 1) + ServerFixture.Scalar("SELECT name FROM rooms WHERE id = @0", id) + "\u0002" + a.Name + "\u0002" + Wired(0, inside, 25) + "\u0002"
-                    + Wired(inside, 0, ServerFixture.Int("SELECT COUNT(*) FROM room_votes WHERE id = @0", id), 0, 0, 0);
+                    + Wired(inside, 0, ServerFixture.Int("SELECT COUNT(*) FROM room_votes WHERE roomid = @0", id), 0, 0, 0);
 
                 a.Send(150);
                 string categories = a.Receive(452);
                 Assert.Contains("Guest Rooms\u0002", categories);
                 Assert.DoesNotContain("Staff", categories);
                 a.Receive(451);
+                // a category counts the users in its own rooms, afresh on each call
+                a.Send(150);
+                a.Receive(451);
+                Assert.Equal(ServerFixture.Int("SELECT COUNT(*) FROM users WHERE roomid IN (SELECT id FROM rooms WHERE category = 4)"), ServerFixture.Int("SELECT userscount FROM room_categories WHERE id = 4"));
                 a.Send(151);
                 Assert.Equal(Wired(2, 3) + "Trading\u0002" + Wired(4) + "Chill\u0002", a.Receive(221));
                 a.Send(16);
@@ -41,11 +48,17 @@ namespace Holo.Tests
 
                 a.Send(19, Wired(own));
                 a.Send(19, Wired(own));
+                a.Send(19, Wired(trading));
                 a.Send(18);
                 // the search id goes up after the recommended rooms
-                Assert.StartsWith(Wired(1, 6) + "\u0002" + Wired(1, own), a.Receive(451));
-                Assert.Equal(1, ServerFixture.Int("SELECT COUNT(*) FROM users_favourites WHERE userid = @0", a.ID));
+                string favourites = a.Receive(451);
+                Assert.StartsWith(Wired(1, 6) + "\u0002" + Wired(2, own), favourites);
+                // each favourite shows its own trading flag, votes and category
+                Assert.Contains(Wired(0, 2) + "IChill\u0002", favourites);
+                Assert.Contains(Wired(1, 0) + "ITrading\u0002", favourites);
+                Assert.Equal(2, ServerFixture.Int("SELECT COUNT(*) FROM users_favourites WHERE userid = @0", a.ID));
                 a.Send(20, Wired(own));
+                a.Send(20, Wired(trading));
                 a.Send(18);
                 Assert.Equal(Wired(1, 6) + "\u0002" + Wired(0), a.Receive(451));
                 // without the messenger open nobody counts as a friend

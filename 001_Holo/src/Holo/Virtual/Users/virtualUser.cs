@@ -63,7 +63,7 @@ namespace Holo.Virtual.Users
                             str = client4.getString("SELECT name FROM room_categories WHERE id = '" + num7 + "'");
                             // The result of this count is discarded. The vote figure sent for each
                             // room comes from row["votes"].
-                            client4.getInt("SELECT count(vote)from room_votes WHERE id = '" + row["id"] + "'");
+                            client4.getInt("SELECT count(vote)from room_votes WHERE roomid = '" + row["id"] + "'");
                             num10 = client4.getInt("SELECT icon FROM rooms WHERE id = '" + row["id"] + "'");
                         }
                         num6 = 0;
@@ -247,13 +247,11 @@ namespace Holo.Virtual.Users
                         using (Ion.Storage.DatabaseClient client3 = Eucalypt.dbManager.GetClient())
                         {
                             column2 = client3.getColumn("SELECT id FROM users WHERE roomid = '" + row3["id"] + "' ORDER BY id ASC");
-                            // These lookups use the full OR list rather than the current room's
-                            // id.
-                            num3 = client3.getInt("SELECT category FROM rooms WHERE " + str);
-                            num4 = client3.getInt("SELECT trading FROM room_categories WHERE " + str);
+                            num3 = client3.getInt("SELECT category FROM rooms WHERE id = '" + row3["id"] + "'");
+                            num4 = client3.getInt("SELECT trading FROM room_categories WHERE id = '" + num3 + "'");
                             str2 = client3.getString("SELECT name FROM room_categories WHERE id = '" + num3 + "'");
-                            num5 = client3.getInt("SELECT count(vote)from room_votes WHERE " + str);
-                            num6 = client3.getInt("SELECT icon FROM rooms WHERE " + str);
+                            num5 = client3.getInt("SELECT count(vote)from room_votes WHERE roomid = '" + row3["id"] + "'");
+                            num6 = client3.getInt("SELECT icon FROM rooms WHERE id = '" + row3["id"] + "'");
                         }
                         // Removing the room from the map has no effect on the output.
                         hashtable.Remove(Convert.ToInt32(row3["id"]));
@@ -327,7 +325,7 @@ namespace Holo.Virtual.Users
                         column = client2.getColumn("SELECT id FROM users WHERE roomid = '" + row["id"] + "' ORDER BY id ASC");
                         num3 = client2.getInt("SELECT category FROM rooms WHERE id = '" + row["id"] + "'");
                         num4 = client2.getInt("SELECT trading FROM room_categories WHERE id = '" + num3 + "'");
-                        num5 = client2.getInt("SELECT count(vote)from room_votes WHERE id = '" + row["id"] + "'");
+                        num5 = client2.getInt("SELECT count(vote)from room_votes WHERE roomid = '" + row["id"] + "'");
                         num6 = client2.getInt("SELECT icon FROM rooms WHERE id = '" + row["id"] + "'");
                     }
                     num2 = 0;
@@ -385,10 +383,12 @@ namespace Holo.Virtual.Users
                     using (Ion.Storage.DatabaseClient client2 = Eucalypt.dbManager.GetClient())
                     {
                         str2 = client2.getString("SELECT name FROM room_categories WHERE id = '" + row["id"] + "'");
-                        column2 = client2.getColumn("SELECT id FROM rooms");
-                        // userscount is read before this pass updates it, so the packet carries
-                        // the value from before this call.
+                        column2 = client2.getColumn("SELECT id FROM rooms WHERE category = '" + row["id"] + "'");
+                        // userscount is read before this pass counts it again, so the packet
+                        // carries the count of the previous call.
                         num3 = client2.getInt("SELECT userscount FROM room_categories WHERE id = '" + row["id"] + "'");
+                        client2.AddParamWithValue("category", row["id"]);
+                        client2.runQuery("UPDATE room_categories SET userscount = 0 WHERE id = @category");
                     }
                     Hashtable hashtable2 = new Hashtable(column2.Table.Rows.Count);
                     string s = "";
@@ -408,10 +408,8 @@ namespace Holo.Virtual.Users
                                 using (Ion.Storage.DatabaseClient client3 = Eucalypt.dbManager.GetClient())
                                 {
                                     int num5 = client3.getInt("SELECT count(id) FROM users WHERE roomid = '" + row2["id"] + "'");
-                                    // With no WHERE clause, the occupant count of each room is
-                                    // added to userscount in every category. Repeated calls keep
-                                    // raising it.
-                                    client3.runQuery("UPDATE room_categories set userscount = userscount + '" + num5 + "'");
+                                    // Each room's occupants are added to its own category.
+                                    client3.runQuery("UPDATE room_categories set userscount = userscount + '" + num5 + "' WHERE id = '" + row["id"] + "'");
                                 }
                                 hashtable2.Remove(Convert.ToInt32(row2["id"]));
                             }
