@@ -123,6 +123,8 @@ namespace Holo.Tests
                 Assert.Equal(0, ServerFixture.Int("SELECT roomid FROM furniture WHERE id = @0", table));
                 owner.Receive(140);
 
+                // an item that isn't in the hand is no wallpaper
+                owner.Send(66, "wallpaper/" + chair);
                 owner.Send(66, "wallpaper/" + wallpaper);
                 Assert.Equal("wallpaper/201", guest.Receive(46));
                 owner.Sync();

@@ -229,6 +229,8 @@ namespace Holo.Source.Virtual
                 row = dbClient.ReadDataRow("SELECT tid,var FROM furniture WHERE id = '" + itemID + "' AND ownerid = '" + mUser.ID + "' AND roomid = '0'");
             }
 
+            if (row == null) return; //Not in the user's hand.
+
             Holo.Source.Virtual.Catalogue.itemTemplate template = Holo.Managers.catalogueManager.getItem(Convert.ToInt32(row[0]));
             if (template.Sprite != wallpaperType && template.posterString[0] != wallpaperType) return; //No trickery here.
 
@@ -299,7 +301,8 @@ namespace Holo.Source.Virtual
                         }
                     }
                 }
-                mUser.Room.wallItemManager.addItem(itemID, template, placementOK, row[1].ToString(), true);
+                if (placementOK != "" && !template.Sprite.StartsWith("post.it")) //A sticky was added above.
+                    mUser.Room.wallItemManager.addItem(itemID, template, placementOK, row[1].ToString(), true);
             }
             else //Floor item.
             {
@@ -493,8 +496,8 @@ namespace Holo.Source.Virtual
             {
                 Holo.Virtual.Rooms.Items.floorItem door = mUser.Room.floorItemManager.getItem(itemid);
 
-                if (door.Z == 2 && (mUser.roomUser.X != door.X + 1 && mUser.roomUser.Y != door.Y)) return; //Faulty path.
-                if (door.Z == 4 && (mUser.roomUser.X != door.X && mUser.roomUser.Y != door.Y + 1)) return; //Faulty path.
+                if (door.Z == 2 && (mUser.roomUser.X != door.X + 1 || mUser.roomUser.Y != door.Y)) return; //Faulty path.
+                if (door.Z == 4 && (mUser.roomUser.X != door.X || mUser.roomUser.Y != door.Y + 1)) return; //Faulty path.
 
                 mUser.roomUser.goalX = -1;
                 mUser.Room.moveUser(mUser.roomUser, door.X, door.Y, true, false);
@@ -512,7 +515,7 @@ namespace Holo.Source.Virtual
             {
                 Holo.Virtual.Rooms.Items.floorItem door = mUser.Room.floorItemManager.getItem(itemid);
 
-                if (mUser.roomUser.X != door.X && mUser.roomUser.Y != door.Y) return; //Faulty path...
+                if (mUser.roomUser.X != door.X || mUser.roomUser.Y != door.Y) return; //Faulty path...
 
                 using (DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
                 {
@@ -727,6 +730,8 @@ namespace Holo.Source.Virtual
                         }
                     }
                 }
+                else
+                    return; //Text too long.
                 item.Var = itemVar;
 
                 FuseBuilder response = new FuseBuilder(85);
