@@ -35,10 +35,10 @@ namespace Ion.Storage
                 mCommand.Parameters.AddWithValue(name, value);
         }
 
-        public void ExecuteQuery(string query)
+        public int ExecuteQuery(string query)
         {
             mCommand.CommandText = query;
-            mCommand.ExecuteNonQuery();
+            return mCommand.ExecuteNonQuery();
         }
 
         public bool Exists(string query)

@@ -484,11 +484,12 @@ namespace Holo.Source.Virtual
             {
                 dbClient.AddParamWithValue("code", code);
                 // A voucher is single-use. Its row is read and then deleted within the same
-                // database client.
+                // database client; only the session whose delete removes the row gets the credits.
                 if (dbClient.Exists("SELECT * FROM vouchers WHERE voucher = @code"))
                 {
                     int credits = dbClient.ReadInt32("SELECT credits FROM vouchers WHERE voucher = @code");
-                    dbClient.ExecuteQuery("DELETE FROM vouchers WHERE voucher = @code");
+                    if (dbClient.ExecuteQuery("DELETE FROM vouchers WHERE voucher = @code") == 0)
+                        return;
                     // Credits are raised in memory and sent to the client first, then written to
                     // the users row at the end.
                     this.mUser._Credits += credits;
@@ -705,9 +706,8 @@ namespace Holo.Source.Virtual
                 {
                     int requestid = mRequest.PopWiredInt();
                     int _userid = dbClient.ReadInt32("SELECT userid_from FROM messenger_friendrequests WHERE userid_to = '" + mUser.ID + "' AND requestid = '" + requestid + "'");
-                    // An unknown request id ends the whole handler. Requests before it are already
-                    // applied, and no reply is sent for any of them.
-                    if (_userid == 0) return;
+                    // An unknown request id is skipped.
+                    if (_userid == 0) continue;
                     virtualBuddy _tuser = new virtualBuddy(_userid);
                     result.Append(_tuser.ToString(true));
                     resultcount++;
