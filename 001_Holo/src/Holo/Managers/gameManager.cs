@@ -47,12 +47,12 @@ namespace Holo.Managers
         /// </summary>
         public static void sendToPinkTeam(int InGame, bool includeHigher, string Data)
         {
-            try
+            foreach (virtualUser User in ((Hashtable)_Users.Clone()).Values)
             {
 
-                // This walks the live table, not a copy. Any exception from a send or a query ends
-                // the loop for all remaining users, and nothing is logged.
-                foreach (virtualUser User in _Users.Values)
+                // This walks a copy of the table. An exception from a send or a query is logged,
+                // and the remaining users are still served.
+                try
                 {
                     // Each user costs two queries, each on its own client.
                     using (Ion.Storage.DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
@@ -66,8 +66,8 @@ namespace Holo.Managers
                         User.sendData(Data);
                     }
                 }
+                catch (System.Exception ex) { Out.WriteError(ex.ToString()); }
             }
-            catch { }
         }
 
         /// <summary>
@@ -75,10 +75,10 @@ namespace Holo.Managers
         /// </summary>
         public static void sendToRedTeam(int InGame, bool includeHigher, string Data)
         {
-            try
+            foreach (virtualUser User in ((Hashtable)_Users.Clone()).Values)
             {
 
-                foreach (virtualUser User in _Users.Values)
+                try
                 {
                     using (Ion.Storage.DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
                         InGame = dbClient.getInt("SELECT in_game FROM users WHERE name = '" + MySqlHelper.EscapeString(User._Username) + "'");
@@ -90,18 +90,18 @@ namespace Holo.Managers
                         User.sendData(Data);
                     }
                 }
+                catch (System.Exception ex) { Out.WriteError(ex.ToString()); }
             }
-            catch { }
         }
         /// <summary>
         /// Same as sendToPinkTeam, tested on blue_team.
         /// </summary>
         public static void sendToBlueTeam(int InGame, bool includeHigher, string Data)
         {
-            try
+            foreach (virtualUser User in ((Hashtable)_Users.Clone()).Values)
             {
 
-                foreach (virtualUser User in _Users.Values)
+                try
                 {
                     using (Ion.Storage.DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
                         InGame = dbClient.getInt("SELECT in_game FROM users WHERE name = '" + MySqlHelper.EscapeString(User._Username) + "'");
@@ -113,18 +113,18 @@ namespace Holo.Managers
                         User.sendData(Data);
                     }
                 }
+                catch (System.Exception ex) { Out.WriteError(ex.ToString()); }
             }
-            catch { }
         }
         /// <summary>
         /// Same as sendToPinkTeam, tested on green_team.
         /// </summary>
         public static void sendToGreenTeam(int InGame, bool includeHigher, string Data)
         {
-            try
+            foreach (virtualUser User in ((Hashtable)_Users.Clone()).Values)
             {
 
-                foreach (virtualUser User in _Users.Values)
+                try
                 {
                     using (Ion.Storage.DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
                         InGame = dbClient.getInt("SELECT in_game FROM users WHERE name = '" + MySqlHelper.EscapeString(User._Username) + "'");
@@ -136,8 +136,8 @@ namespace Holo.Managers
                         User.sendData(Data);
                     }
                 }
+                catch (System.Exception ex) { Out.WriteError(ex.ToString()); }
             }
-            catch { }
         }
         #endregion
 
@@ -148,10 +148,10 @@ namespace Holo.Managers
         /// </summary>
         public static void KickGreenTeam(int InGame, bool includeHigher, string Data)
         {
-            try
+            foreach (virtualUser User in ((Hashtable)_Users.Clone()).Values)
             {
 
-                foreach (virtualUser User in _Users.Values)
+                try
                 {
                     using (Ion.Storage.DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
                         InGame = dbClient.getInt("SELECT in_game FROM users WHERE name = '" + MySqlHelper.EscapeString(User._Username) + "'");
@@ -173,18 +173,18 @@ namespace Holo.Managers
                         }
                     }
                 }
+                catch (System.Exception ex) { Out.WriteError(ex.ToString()); }
             }
-            catch { }
         }
         /// <summary>
         /// Same as KickGreenTeam, for members with red_team 1.
         /// </summary>
         public static void KickRedTeam(int InGame, bool includeHigher, string Data)
         {
-            try
+            foreach (virtualUser User in ((Hashtable)_Users.Clone()).Values)
             {
 
-                foreach (virtualUser User in _Users.Values)
+                try
                 {
                     using (Ion.Storage.DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
                         InGame = dbClient.getInt("SELECT in_game FROM users WHERE name = '" + MySqlHelper.EscapeString(User._Username) + "'");
@@ -202,18 +202,18 @@ namespace Holo.Managers
                         }
                     }
                 }
+                catch (System.Exception ex) { Out.WriteError(ex.ToString()); }
             }
-            catch { }
         }
         /// <summary>
         /// Same as KickGreenTeam, for members with blue_team 1.
         /// </summary>
         public static void KickBlueTeam(int InGame, bool includeHigher, string Data)
         {
-            try
+            foreach (virtualUser User in ((Hashtable)_Users.Clone()).Values)
             {
 
-                foreach (virtualUser User in _Users.Values)
+                try
                 {
                     using (Ion.Storage.DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
                         InGame = dbClient.getInt("SELECT in_game FROM users WHERE name = '" + MySqlHelper.EscapeString(User._Username) + "'");
@@ -231,18 +231,18 @@ namespace Holo.Managers
                         }
                     }
                 }
+                catch (System.Exception ex) { Out.WriteError(ex.ToString()); }
             }
-            catch { }
         }
         /// <summary>
         /// Same as KickGreenTeam, for members with pink_team 1.
         /// </summary>
         public static void KickPinkTeam(int InGame, bool includeHigher, string Data)
         {
-            try
+            foreach (virtualUser User in ((Hashtable)_Users.Clone()).Values)
             {
 
-                foreach (virtualUser User in _Users.Values)
+                try
                 {
                     using (Ion.Storage.DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
                         InGame = dbClient.getInt("SELECT in_game FROM users WHERE name = '" + MySqlHelper.EscapeString(User._Username) + "'");
@@ -260,8 +260,8 @@ namespace Holo.Managers
                         }
                     }
                 }
+                catch (System.Exception ex) { Out.WriteError(ex.ToString()); }
             }
-            catch { }
         }
         #endregion
         /// <summary>
@@ -271,10 +271,10 @@ namespace Holo.Managers
         /// </summary>
         public static void sendToAdminScores(int _Rank, bool includeHigher, string Data)
         {
-            try
+            foreach (virtualUser User in ((Hashtable)_Users.Clone()).Values)
             {
 
-                foreach (virtualUser User in _Users.Values)
+                try
                 {
                     using (Ion.Storage.DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
                     {
@@ -286,8 +286,8 @@ namespace Holo.Managers
                         }
                     }
                 }
+                catch (System.Exception ex) { Out.WriteError(ex.ToString()); }
             }
-            catch { }
         }
 
 

@@ -70,7 +70,7 @@ namespace Holo.Catalogue.Marketplace
             using (var dbClient = Eucalypt.dbManager.GetClient())
             {
                 dbClient.AddParamWithValue("@itemid", itemID);
-                var dRow = dbClient.getDataSet("SELECT * FROM marketplace WHERE itemtid = @itemid;").Tables[0].Rows[0];
+                var dRow = dbClient.getDataSet("SELECT * FROM marketplace WHERE itemid = @itemid;").Tables[0].Rows[0];
 
                 return Parse(dRow);
             }
@@ -82,8 +82,7 @@ namespace Holo.Catalogue.Marketplace
             using (var dbClient = Eucalypt.dbManager.GetClient())
             {
                 dbClient.AddParamWithValue("@itemid", itemID);
-                dbClient.AddParamWithValue("@templateid", TemplateID);
-                return dbClient.getDataSet("SELECT itemid FROM marketplace WHERE itemtid = @templateid;").Tables[0].Rows[0];
+                return dbClient.getDataSet("SELECT itemid FROM marketplace WHERE itemid = @itemid;").Tables[0].Rows[0];
             }
         }
 

@@ -21,7 +21,8 @@ namespace Holo.Source.Plugins
         {
             using (DatabaseClient ConfigurationClient = Eucalypt.dbManager.GetClient())
             {
-                DataRow ConfigurationRow = ConfigurationClient.getRow("");
+                ConfigurationClient.AddParamWithValue("userid", User.userID);
+                DataRow ConfigurationRow = ConfigurationClient.getRow("SELECT intervention FROM sniperattachments WHERE id = @userid");
                 Sniper.Intervention = (int)ConfigurationRow["intervention"];
                 if (Sniper.Intervention == 1)
                 {

@@ -67,7 +67,7 @@ namespace Holo.Source.Weapons
                         {
                             SniperAttachments.Add(0);
                         }
-                return Convert.ToInt32(SniperAttachments);
+                return SniperAttachments[0];
             }
         }
         public int Intervention = 0;

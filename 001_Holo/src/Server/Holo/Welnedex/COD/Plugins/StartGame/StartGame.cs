@@ -34,7 +34,7 @@ namespace Server.Holo.Welnedex.COD.Plugins.StartGame
                 Lobby.Add(Open);
                 
             }
-            // The map and time returned here are not stored.
+            // The map returned here is not stored; SetGameTime keeps the stored time in STime.
             GetMap();
             SetGameTime();
             
@@ -45,7 +45,7 @@ namespace Server.Holo.Welnedex.COD.Plugins.StartGame
             using (DatabaseClient MapClient = Eucalypt.dbManager.GetClient())
             {
                 DataRow Map = MapClient.getRow("SELECT * FROM maps WHERE id ='" + gID +"'");
-                string soloMap = Map.ToString(); //Converts to String
+                string soloMap = Map["name"].ToString(); //The map's name
 
                 return soloMap;
             }
@@ -60,7 +60,10 @@ namespace Server.Holo.Welnedex.COD.Plugins.StartGame
                 if (STime.ToString().Contains(sendTime))
                     return STime.ToString();
                 else
+                {
+                    STime = Convert.ToInt32(sendTime);
                     return STime.ToString();
+                }
             }
 
            
