@@ -38,17 +38,17 @@ namespace Holo.Virtual
 
         public void GetZombie()
         {
-            // The bot's name, mission and position are set before ZombieLoad and the path step
-            // run, and these read the bot's fields.
+            // The bot's name and mission are set before ZombieLoad and the path step run, and
+            // these read the bot's fields.
             SetZombieFunctions();
             mBot.ZombieLoad();
             ZombieCords();
             using (DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
             {
                 // Kill
-                Kill = dbClient.findsResult("SELECT kill FROM bots WHERE id ='" + zID + "'");
+                Kill = dbClient.findsResult("SELECT `kill` FROM bots WHERE id ='" + zID + "' AND `kill` = '1'");
 
-                if (Kill = Convert.ToBoolean(1) + this.Reply == "ARGHHHHHH")
+                if (Kill && this.Reply == "ARGHHHHHH")
                 {
                     Room._Bots.Clear();
                 }
@@ -61,8 +61,7 @@ namespace Holo.Virtual
 
         public void SetZombieFunctions()
         {
-            // A second draw is made only when the first number is already taken, and it is added
-            // without a further check, so ZombiesName can still hold duplicates.
+            // When the first number is already taken, numbers are drawn until a free one comes up.
             Random Random = new Random();
             mBot.Figure = "";
             mBot.Mission = "Zombie";
@@ -75,12 +74,12 @@ namespace Holo.Virtual
             else
             {
                 int nrNumber = Random.Next(1, 9999);
+                while (ZombiesName.Contains(nrNumber))
+                    nrNumber = Random.Next(1, 9999);
                 mBot.Name = "Zombie " + nrNumber;
                 ZombiesName.Add(nrNumber);
             }
             mBot.noShoutingMessage = "";
-            mBot.X = mBot.Z1;
-            mBot.Y = mBot.Z2;
             mBot.Refresh();
             mBot.ZombieFunctions();
         }
@@ -108,12 +107,13 @@ namespace Holo.Virtual
             // is marked occupied after the step.
             Room.sqUNIT[mBot.X, mBot.Y] = false;
             Room.sqUNIT[xCoord, yCoord] = true;
-            // Z1 and Z2 receive the rotation toward the next square, and SetZombieFunctions copies
-            // them back into X and Y.
+            // Z1 and Z2 receive the rotation toward the next square, then the bot steps onto it.
             mBot.Z1 = Rotation.Calculate(mBot.X, mBot.Y, xCoord, yCoord);
             mBot.Z2 = mBot.Z1;
+            mBot.X = xCoord;
+            mBot.Y = yCoord;
 
-            if (mBot.freeRoam = Convert.ToBoolean("1"))
+            if (mBot.freeRoam)
             {
                 Room._Bots.Contains(mBot.freeRoam);
                 bool isFrozen = mBot.Mission.Equals("Zombie [Frozen]");

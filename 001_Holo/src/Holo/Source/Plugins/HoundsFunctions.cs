@@ -1,3 +1,4 @@
+using Holo.Managers;
 using Holo.Virtual.Users;
 using Holo.Virtual.Rooms;
 using Holo.Virtual.Rooms.Pets;
@@ -20,12 +21,15 @@ namespace Holo.Source.Plugins
         /// </summary>
         internal HoundsFunctions(int petID)
         {
+            Pet = new virtualPet();
             Pet.ID = petID;
+            Figures = new int[3];
             DataRow Owner;
 
             using (DatabaseClient client = Eucalypt.dbManager.GetClient())
             {
                 Owner = client.getRow("SELECT ownerid FROM pets WHERE id = '" + petID + "'");
+                User = userManager.getUser(System.Convert.ToInt32(Owner["ownerid"]));
                 Figures[0] = User.userID;
                 Figures[1] = User.roomUser.userID;
                 Figures[2] = Pet.ID;

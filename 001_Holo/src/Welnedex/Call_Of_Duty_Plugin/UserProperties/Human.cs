@@ -17,8 +17,9 @@ namespace Welnedex.Call_Of_Duty_Plugin.UserProperties
         /// <summary>
         /// Takes ID from the core's user and Health from the health lookup for that ID.
         /// </summary>
-        public Human()
+        public Human(CallOfDutyCore Core)
         {
+            this.Call_Of_Duty_Core = Core;
             ID = this.Call_Of_Duty_Core.User().userID;
             Health = Call_Of_Duty_Core.Health().GetHealth(ID);
         }
