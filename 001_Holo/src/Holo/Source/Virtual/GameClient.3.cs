@@ -301,8 +301,7 @@ namespace Holo.Source.Virtual
                         }
                     }
                 }
-                if (placementOK != "" && !template.Sprite.StartsWith("post.it")) //A sticky was added above.
-                    mUser.Room.wallItemManager.addItem(itemID, template, placementOK, row[1].ToString(), true);
+                mUser.Room.wallItemManager.addItem(itemID, template, placementOK, row[1].ToString(), true);
             }
             else //Floor item.
             {
